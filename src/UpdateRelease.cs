@@ -72,3 +72,9 @@ public sealed class UpdateRelease
         return rel;
     }
 }
+
+/// <summary>La actualización anunciada no es válida o no se pudo descargar.</summary>
+public sealed class InstallerDownloadException : Exception
+{
+    public InstallerDownloadException(string message) : base(message) { }
+}
