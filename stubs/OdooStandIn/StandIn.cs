@@ -18,6 +18,7 @@ public static class StandIn
         var catalog = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "catalog.json")))!;
         var products = catalog["products"]!.AsArray().Select(p => p!.AsObject()).ToList();
         var png = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "placeholder.png"));
+        JsonObject? ById(int id) => products.FirstOrDefault(x => x["id"]!.GetValue<int>() == id);
         JsonNode Config() => new JsonObject { ["currency"] = catalog["currency"]!.DeepClone() };
 
         // Ningún token, ajuste ni bandera hace que este stand-in autorice.
@@ -62,8 +63,7 @@ public static class StandIn
         MapKiosk("product", p =>
         {
             var id = p["product_id"]?.GetValue<int>() ?? 0;
-            var hit = products.FirstOrDefault(x => x["id"]!.GetValue<int>() == id)
-                      ?? throw new InvalidOperationException("El producto " + id + " no existe.");
+            var hit = ById(id) ?? throw new InvalidOperationException("El producto " + id + " no existe.");
             return new JsonObject { ["product"] = Product(hit) };
         });
 
@@ -83,7 +83,7 @@ public static class StandIn
         });
 
         app.MapGet("/web/image/product.product/{id:int}/image_512", (int id) =>
-            products.Any(x => x["id"]!.GetValue<int>() == id) ? Results.File(png, "image/png") : Results.NotFound());
+            ById(id) != null ? Results.File(png, "image/png") : Results.NotFound());
         return app;
     }
 
