@@ -79,8 +79,8 @@ public sealed class ApiClient : IDisposable
 
     /// <summary>
     /// Resuelve la base URL: HTTPS primero; si no responde (ni un 404: cualquier
-    /// respuesta cuenta) prueba HTTP; si falla el TLS, reintenta aceptando el
-    /// certificado (autoSIGNED de sis/SmarterASP). Persiste lo encontrado.
+    /// respuesta cuenta) prueba HTTP; si falla el TLS y la config ya autoriza un
+    /// certificado propio (autoSIGNED de sis/SmarterASP), reintenta aceptándolo. Persiste lo encontrado.
     /// </summary>
     public async Task<bool> ResolveEndpointAsync(CancellationToken ct = default)
     {
@@ -108,7 +108,7 @@ public sealed class ApiClient : IDisposable
                 ApplyResolution(candidate, false);
                 return true;
             }
-            if (res == ProbeOutcome.TlsError &&
+            if (res == ProbeOutcome.TlsError && _cfg.AllowInvalidCert &&
                 await ProbeAsync(candidate, lax: true, ct).ConfigureAwait(false) == ProbeOutcome.Reachable)
             {
                 ApplyResolution(candidate, true);

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using OdooStandIn;
 
@@ -64,6 +66,29 @@ public class ServerTests : IClassFixture<StandInFixture>
         Assert.False(await empty.ResolveEndpointAsync());
         using var closed = new ApiClient(new AppConfig { ServerUrl = ClosedUrl().Replace("http://", "") });
         Assert.False(await closed.ResolveEndpointAsync());
+    }
+
+    [Fact]
+    public async Task Resolve_SelfSignedCertOnlyWhenAllowed()
+    {
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var pfx = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pfx");
+        File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pfx, "prueba"));
+        await using var https = StandIn.Build(["--urls", "https://127.0.0.1:0",
+            "--Kestrel:Certificates:Default:Path=" + pfx, "--Kestrel:Certificates:Default:Password=prueba"]);
+        await https.StartAsync();
+
+        var cfg = new AppConfig { ServerUrl = https.Urls.Single() };
+        using var strict = new ApiClient(cfg);
+        Assert.False(await strict.ResolveEndpointAsync());
+        Assert.False(cfg.AllowInvalidCert);
+
+        cfg.AllowInvalidCert = true;
+        using var allowed = new ApiClient(cfg);
+        Assert.True(await allowed.ResolveEndpointAsync());
+        Assert.True(AppConfig.Load().AllowInvalidCert);
     }
 
     [Fact]
