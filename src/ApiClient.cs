@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -56,7 +55,7 @@ public sealed class ApiClient : IDisposable
             handler.ServerCertificateCustomValidationCallback = (_, _, _, _) => true;
         }
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("VellaVioWin/1.4.0");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd(AppInfo.UserAgent);
     }
 
     public string BaseUrl
@@ -145,7 +144,7 @@ public sealed class ApiClient : IDisposable
                 handler.ServerCertificateCustomValidationCallback = (_, _, _, _) => true;
             }
             using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(6) };
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("VellaVioWin/1.4.0");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd(AppInfo.UserAgent);
             // Ruta conocida que responde 404: cualquier respuesta = hay Odoo ahí.
             using var resp = await http.GetAsync(baseUrl + "/velvonor_mobile_license/api/ping",
                 HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
@@ -223,7 +222,7 @@ public sealed class ApiClient : IDisposable
                 {
                     platform = "windows",
                     platform_version = Environment.OSVersion.VersionString,
-                    app_version = "1.4.0",
+                    app_version = AppInfo.Version,
                 },
             }, ct).ConfigureAwait(false);
             var ok = res?["authorized"]?.GetValue<bool>() ?? false;
