@@ -79,7 +79,7 @@ public sealed class ApiClient : IDisposable
     /// <summary>
     /// Resuelve la base URL: HTTPS primero; si no responde (ni un 404: cualquier
     /// respuesta cuenta) prueba HTTP; si falla el TLS y la config ya autoriza un
-    /// certificado propio (autoSIGNED de sis/SmarterASP), reintenta aceptándolo. Persiste lo encontrado.
+    /// certificado propio (autofirmado de sis/SmarterASP), reintenta aceptándolo. Persiste lo encontrado.
     /// </summary>
     public async Task<bool> ResolveEndpointAsync(CancellationToken ct = default)
     {
@@ -329,7 +329,7 @@ public sealed class CurrencyInfo
         // culture-dependiente); cultura invariant → hay que insertar el
         // separador de miles a mano.
         var intStr = intPart.ToString("F0");
-        var b = new System.Text.StringBuilder();
+        var b = new StringBuilder();
         for (var i = 0; i < intStr.Length; i++)
         {
             if (i > 0 && (intStr.Length - i) % 3 == 0)
@@ -341,7 +341,7 @@ public sealed class CurrencyInfo
         var numStr = b.ToString();
         if (dec > 0)
         {
-            var frac = (abs - intPart).ToString("F" + dec.ToString());  // "0.xx" asegurado (Round)
+            var frac = (abs - intPart).ToString("F" + dec);  // "0.xx" asegurado (Round)
             numStr += DecimalPoint + frac.Substring(2);
         }
         if (amount < 0)
