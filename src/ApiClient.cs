@@ -222,7 +222,7 @@ public sealed class ApiClient : IDisposable
                 {
                     platform = "windows",
                     platform_version = Environment.OSVersion.VersionString,
-                    app_version = AppInfo.Version,
+                    app_version = "1.4.0",
                 },
             }, ct).ConfigureAwait(false);
             var ok = res?["authorized"]?.GetValue<bool>() ?? false;
